@@ -10,6 +10,11 @@ using GlobalInterface.ExternalFunction;
 
 partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
 {
+    /// <summary>
+    /// The registry key under HKEY_CLASSES_ROOT whose Path value names the plug-in assembly.
+    /// </summary>
+    public const string RegistryKeyPath = @"SOFTWARE\CaoSQL\ExternalFunctions";
+
     private static ExternalFunctionsInterface _instance = null;
 
     private List<IFunction> _functionList;
@@ -66,6 +71,24 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
     {
         IntPtr p_str = new IntPtr(elem->DataBSTR);
         return Convert.FromBase64String(Marshal.PtrToStringBSTR(p_str));
+    }
+
+    /// <summary>
+    /// The setting that the controller's block files under the function's name, or null where it
+    /// has none.
+    /// </summary>
+    private unsafe byte[] CreateConfig(ExFuncConfigInfo* config, string name)
+    {
+        for (int i = 0; i < config->Count; i++)
+        {
+            ExFunctionConfigElement* pCur =
+                ((ExFunctionConfigElement*)config->ElementList) + i;
+            if (Marshal.PtrToStringBSTR(new IntPtr(pCur->KeyBSTR)) == name)
+            {
+                return CreateConfig(pCur);
+            }
+        }
+        return null;
     }
 
     private ExternalFunctionsInterface()
@@ -168,8 +191,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
 
             List<IFunction> funcList = new List<IFunction>();
             // No key means no plug-ins are found, and Start then returns E_NOINTERFACE.
-            key = Registry.ClassesRoot.OpenSubKey(
-                @"SOFTWARE\CaoSQL\ExternalFunctions");
+            key = Registry.ClassesRoot.OpenSubKey(RegistryKeyPath);
             if (key != null)
             {
                 strPath = Convert.ToString(key.GetValue("Path"));
