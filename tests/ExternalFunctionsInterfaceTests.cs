@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using GlobalInterface;
@@ -64,7 +65,7 @@ public class ExternalFunctionsInterfaceTests : IDisposable
 {
     private const int E_INVALIDARG = unchecked((int)0x80070057);
     private readonly ExternalFunctionsInterface _library = ExternalFunctionsInterface.GetInstance();
-    private TestHost _host;
+    private readonly StringWriter _output = new StringWriter();
 
     public ExternalFunctionsInterfaceTests()
     {
@@ -84,12 +85,17 @@ public class ExternalFunctionsInterfaceTests : IDisposable
 
     private unsafe int Start(int locale, params ExFuncConfigInfo[] blocks)
     {
-        _host = new TestHost(locale);
-        ExFuncInitInfo info = _host.Info;
+        ExFuncInitInfo info = new Host(locale, _output).Info;
         fixed (ExFuncConfigInfo* pConfig = blocks)
         {
             return _library.Start(&info, pConfig, (uint)blocks.Length);
         }
+    }
+
+    private bool Logged(LogLevel level, string part)
+    {
+        return Array.Exists(_output.ToString().Split('\n'),
+            line => line.StartsWith("OutLog " + level + " ") && line.Contains(part));
     }
 
     private TestFunction[] Register(params string[] names)
@@ -104,8 +110,8 @@ public class ExternalFunctionsInterfaceTests : IDisposable
     {
         TestFunction[] functions = Register("f1", "f2");
 
-        Assert.Equal(0, Start(1041, TestHost.Block("ctrl1", "f2", "b", "f1", "a"),
-            TestHost.Block("ctrl2", "f1", "c")));
+        Assert.Equal(0, Start(1041, Host.Block("ctrl1", "f2", "b", "f1", "a"),
+            Host.Block("ctrl2", "f1", "c")));
 
         Assert.Equal(new[] { "a", "c" }, functions[0].Settings);
         Assert.Equal(new[] { "b" }, functions[1].Settings);
@@ -134,7 +140,7 @@ public class ExternalFunctionsInterfaceTests : IDisposable
 
         Assert.True(functions[0].Stopped);
         Assert.Null(functions[2].Settings);
-        Assert.True(_host.Logged(LogLevel.Critical, "bad setting"));
+        Assert.True(Logged(LogLevel.Critical, "bad setting"));
         Assert.Equal(1, _library.Stop());
     }
 
@@ -145,7 +151,7 @@ public class ExternalFunctionsInterfaceTests : IDisposable
 
         Assert.Equal(0, Start(0x1234));
 
-        Assert.True(_host.Logged(LogLevel.Error, ""));
+        Assert.True(Logged(LogLevel.Error, ""));
         Assert.NotNull(functions[0].Settings);
     }
 
@@ -159,7 +165,7 @@ public class ExternalFunctionsInterfaceTests : IDisposable
         Assert.Equal(0, _library.Stop());
 
         Assert.True(functions[0].Stopped && functions[1].Stopped);
-        Assert.True(_host.Logged(LogLevel.Critical, "stuck"));
+        Assert.True(Logged(LogLevel.Critical, "stuck"));
         Assert.Equal(1, _library.Stop());
     }
 
@@ -172,7 +178,7 @@ public class ExternalFunctionsInterfaceTests : IDisposable
         IConfigurationChangingFinishedEventArgs finished = null;
         function.Need.OwnerEvent.ConfigurationChangingStarted += (sender, e) => started = e.Name;
         function.Need.OwnerEvent.ConfigurationChangingFinished += (sender, e) => finished = e;
-        ExFuncConfigInfo block = TestHost.Block("ctrl1", "f1", "new", "f2", "other");
+        ExFuncConfigInfo block = Host.Block("ctrl1", "f1", "new", "f2", "other");
 
         Assert.Equal(0, _library.OnConfigurationChangingStarted(block.ControllerName));
         Assert.Equal(0, _library.OnConfigurationChangingFinished(&block));
@@ -187,6 +193,6 @@ public class ExternalFunctionsInterfaceTests : IDisposable
             throw new InvalidOperationException("handler failed");
         };
         Assert.NotEqual(0, _library.OnConfigurationChangingStarted(block.ControllerName));
-        Assert.True(_host.Logged(LogLevel.Critical, "handler failed"));
+        Assert.True(Logged(LogLevel.Critical, "handler failed"));
     }
 }
