@@ -89,7 +89,7 @@ namespace GlobalInterface.ExternalFunction
     }
 
     // The host's callbacks: each returns an HRESULT, takes strings as BSTR and values as VARIANT,
-    // and hands its result back through an out parameter.
+    // and hands any result back through an out parameter.
     public delegate int PutValueCallback([MarshalAs(UnmanagedType.BStr)] string propertyName,
         [MarshalAs(UnmanagedType.Struct)] object value);
 
