@@ -214,8 +214,6 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
                         }
                     }
                 }
-
-                key.Dispose();
             }
 
             if (funcList.Count == 0)
@@ -253,6 +251,14 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
             _functionNeed.WriteLog(exception.ToString(),
                 LogLevel.Critical, hr2);
             hr = hr2;
+        }
+        finally
+        {
+            // The key is released whether loading the plug-in succeeds or throws.
+            if (key != null)
+            {
+                key.Dispose();
+            }
         }
 
         return hr;
