@@ -149,8 +149,8 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         Assembly assembly = null;
         Type[] types = null;
         CultureInfo culture = null;
-        PropertyInfo addUno = null;
-        PropertyInfo addUno16 = null;
+        PropertyInfo defaultCulture = null;
+        PropertyInfo defaultUICulture = null;
         Exception evt = null;
 
         // A second Start without an intervening Stop is refused; the flag is set before any work
@@ -176,12 +176,12 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
                 // Looked up by reflection because these default-culture properties are absent from
                 // the .NET 4.0 surface; if they don't exist, GetProperty returns null and the call
                 // below throws, which the catch logs.
-                addUno = culture.GetType().GetProperty("DefaultThreadCurrentCulture");
-                addUno16 = culture.GetType().GetProperty("DefaultThreadCurrentUICulture");
+                defaultCulture = culture.GetType().GetProperty("DefaultThreadCurrentCulture");
+                defaultUICulture = culture.GetType().GetProperty("DefaultThreadCurrentUICulture");
                 // prepare the culture info of threads that can't inherit
                 // the culture info of the current thread
-                addUno.SetValue(null, culture, null);
-                addUno16.SetValue(null, culture, null);
+                defaultCulture.SetValue(null, culture, null);
+                defaultUICulture.SetValue(null, culture, null);
             }
             catch (Exception e)
             {
