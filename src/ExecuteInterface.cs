@@ -14,7 +14,7 @@ partial class ExecuteInterface
     private IntPtr _executeFunc;
     private IntPtr _setStatusFunc;
     private IntPtr _outLogFunc;
-    private IntPtr _parceMacroFunc;
+    private IntPtr _parseMacroFunc;
 
     public void PutValue(string propertyName, object value)
     {
@@ -53,7 +53,7 @@ partial class ExecuteInterface
     public string ParseMacro(string src, bool requestDecryptedString)
     {
         string result;
-        Marshal.ThrowExceptionForHR(Callback<ParseMacroCallback>(_parceMacroFunc)(
+        Marshal.ThrowExceptionForHR(Callback<ParseMacroCallback>(_parseMacroFunc)(
             src, requestDecryptedString, out result));
         return result;
     }

@@ -11,7 +11,7 @@ partial class ExecuteInterface : MarshalByRefObject
         _executeFunc = info->Execute;
         _setStatusFunc = info->SetStatus;
         _outLogFunc = info->OutLog;
-        _parceMacroFunc = info->ParseMacro;
+        _parseMacroFunc = info->ParseMacro;
     }
 
     /// <summary>
