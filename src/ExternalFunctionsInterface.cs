@@ -115,7 +115,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
     public virtual event ConfigurationChangingStartedEventHandler ConfigurationChangingStarted;
     public virtual event ConfigurationChangingFinishedEventHandler ConfigurationChangingFinished;
 
-    protected virtual void raise_ConfigurationChangingStarted(object sender,
+    protected virtual void RaiseConfigurationChangingStarted(object sender,
         IConfigurationChangingStartedEventArgs e)
     {
         // Copying the delegate first means a handler removed between the null check and the call
@@ -127,7 +127,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         }
     }
 
-    protected virtual void raise_ConfigurationChangingFinished(object sender,
+    protected virtual void RaiseConfigurationChangingFinished(object sender,
         IConfigurationChangingFinishedEventArgs e)
     {
         ConfigurationChangingFinishedEventHandler handler = ConfigurationChangingFinished;
@@ -272,7 +272,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         try
         {
             IntPtr pStr = new IntPtr(ctrlName);
-            raise_ConfigurationChangingStarted(this, 
+            RaiseConfigurationChangingStarted(this, 
                 new ConfigurationChangingStartedEventArgs(
                 Marshal.PtrToStringBSTR(pStr)));
         }
@@ -303,7 +303,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         try
         {
             IntPtr pStr = new IntPtr(pConfig->ControllerName);
-            raise_ConfigurationChangingFinished(this, 
+            RaiseConfigurationChangingFinished(this, 
                 new ConfigurationChangingFinishedEventArgs(
                 Marshal.PtrToStringBSTR(pStr), list));
         }
