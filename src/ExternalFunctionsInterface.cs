@@ -69,8 +69,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
     /// </summary>
     private unsafe byte[] CreateConfig(ExFunctionConfigElement* elem)
     {
-        IntPtr p_str = new IntPtr(elem->DataBSTR);
-        return Convert.FromBase64String(Marshal.PtrToStringBSTR(p_str));
+        return Convert.FromBase64String(Marshal.PtrToStringBSTR(new IntPtr(elem->DataBSTR)));
     }
 
     /// <summary>
@@ -151,7 +150,6 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         CultureInfo culture = null;
         PropertyInfo defaultCulture = null;
         PropertyInfo defaultUICulture = null;
-        Exception evt = null;
 
         // A second Start without an intervening Stop is refused; the flag is set before any work
         // so a failure part way still lets Stop clean up.
@@ -185,8 +183,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
             }
             catch (Exception e)
             {
-                evt = e;
-                _functionNeed.WriteLog(evt.Message, LogLevel.Error, 0);
+                _functionNeed.WriteLog(e.Message, LogLevel.Error, 0);
             }
 
             List<IFunction> funcList = new List<IFunction>();
@@ -230,10 +227,10 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
                 for (uint i = 0; i < configCount; i++)
                 {
                     ExFuncConfigInfo* pCur = pConfig + i;
-                    byte[] temp = CreateConfig(pCur, func.Name);
-                    if (temp != null)
+                    byte[] config = CreateConfig(pCur, func.Name);
+                    if (config != null)
                     {
-                        configList.Add(CreateConfig(pCur, func.Name));
+                        configList.Add(config);
                     }
                 }
                 // A function is only listed after its Start returns, so Stop never calls Stop on a
