@@ -136,7 +136,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
         }
     }
 
-    public unsafe int Start(ExFuncInitInfo* execInterface, ExFuncConfigInfo* pConfig,
+    public unsafe int Start(ExFuncInitInfo* pInitInfo, ExFuncConfigInfo* pConfig,
         uint configCount)
     {
         const int E_FAIL = unchecked((int)0x80004005);
@@ -161,14 +161,14 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
 
         try
         {
-            _functionNeed = new FunctionNeed(execInterface, this);
+            _functionNeed = new FunctionNeed(pInitInfo, this);
 
             // A bad locale only gets logged; plug-in loading goes on with whatever culture the
             // thread already had.
             try
             {
                 // prepare the culture info
-                culture = new CultureInfo(execInterface->Locale);
+                culture = new CultureInfo(pInitInfo->Locale);
                 Thread.CurrentThread.CurrentCulture = culture;
                 Thread.CurrentThread.CurrentUICulture = culture;
                 // Looked up by reflection because these default-culture properties are absent from
@@ -288,12 +288,12 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
     {
         // Dictionary.Add throws on a duplicate key, and this loop runs outside the try, so such an
         // exception reaches the host instead of becoming an HRESULT.
-        Dictionary<string, byte[]> list = new Dictionary<string,byte[]>();
+        Dictionary<string, byte[]> settings = new Dictionary<string,byte[]>();
         for (int i = 0; i < pConfig->Count; i++)
         {
             ExFunctionConfigElement* pCur =
                 ((ExFunctionConfigElement*)pConfig->ElementList) + i;
-            list.Add(Marshal.PtrToStringBSTR(new IntPtr(pCur->KeyBSTR)),
+            settings.Add(Marshal.PtrToStringBSTR(new IntPtr(pCur->KeyBSTR)),
                     CreateConfig(pCur));
         }
 
@@ -302,7 +302,7 @@ partial class ExternalFunctionsInterface : MarshalByRefObject, IOwnerEvent
             IntPtr pStr = new IntPtr(pConfig->ControllerName);
             RaiseConfigurationChangingFinished(this, 
                 new ConfigurationChangingFinishedEventArgs(
-                Marshal.PtrToStringBSTR(pStr), list));
+                Marshal.PtrToStringBSTR(pStr), settings));
         }
         catch (Exception exception)
         {
